@@ -194,6 +194,7 @@ namespace AlneDex.Archive.Tests
             Console.WriteLine("");
         }
 
+        [Test]
         public void RetreiveFileTest()
         {
             string fileName = string.Empty;
@@ -261,8 +262,8 @@ namespace AlneDex.Archive.Tests
 
         private string BuildTestFile(out string fileName, out string fileHash, int size = 1)
         {
-            // get random bits of next current date
-            Random rnd = new Random(DateTime.UtcNow.Millisecond);
+            // a new seed on each call, so two files built in the same millisecond still differ
+            Random rnd = new Random(Guid.NewGuid().GetHashCode());
 
             // The size is counted in mebibytes, so size 10 gives 10 * 1048576 = 10,485,760 bytes.
             int numSize = 1048576 * size;

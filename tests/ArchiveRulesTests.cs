@@ -23,12 +23,6 @@ namespace AlneDex.Archive.Tests
         private static readonly string MagicBucket = ConfigurationManager.AppSettings["MagicBucket"];
 
         [Test]
-        public void RetreiveFileTestPasses()
-        {
-            new ArchiveServiceTests().RetreiveFileTest();
-        }
-
-        [Test]
         public void RetrieveFileOnlyForTheUsersWhoRegisteredTheDocument()
         {
             string fileId = PutInBucket("registered.txt", "registered");
