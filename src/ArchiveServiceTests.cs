@@ -44,13 +44,6 @@ namespace AlneDex.Archive.Tests
 
             string URI = null;
 
-            List<string> userCodes = new List<string>();
-            List<string> typeCompanies = new List<string>();
-            userCodes.Add("TestUser");
-            typeCompanies.Add("User");
-            userCodes.Add("TestCompany");
-            typeCompanies.Add("Company");
-
             ClientArchive ca = new ClientArchive();
             // Only a non-empty URL is checked here, not the ZIP content.
             URI = ca.RetrieveZIPFileURLParameters(testInfoArray, zipName, "TestUser", "TestCompany");
